@@ -38,7 +38,7 @@ namespace DalveDor.Cekirdek
         private static void Dongu()
         {
             // Çalışma kültürü sabitlenir.
-            Ortak.Kultur.Kilitle();
+            Seer.Ortak.Kultur.Kilitle();
             // Blocks while the queue is empty. The loop ends only after Durdur is called and the
             // remaining jobs have run.
             foreach (var is_ in _kuyruk.GetConsumingEnumerable())

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DalveDor.Geometri;
-using DalveDor.Model;
 
 namespace DalveDor.Cikti
 {

@@ -339,11 +339,11 @@ namespace TelreTix.Infrastructure
             ConversionJob is_;
             try
             {
-                // Only a .SLDPRT extension (any case) gives PART_NEST; every other file is treated
+                // Only a .SLDPRT extension (any case) gives SLDPRT_TO_DXF; every other file is treated
                 // as an assembly.
                 is_ = JobService.Olustur(
                     dosya.EndsWith(".SLDPRT", StringComparison.OrdinalIgnoreCase)
-                        ? JobAction.PART_NEST : JobAction.ASSEMBLY_NEST, dosya);
+                        ? JobAction.SLDPRT_TO_DXF : JobAction.SLDASM_TO_DXF, dosya);
             }
             catch (Exception ex)
             {

@@ -30,15 +30,15 @@ namespace TelreTix.Services
         }
 
         /// <summary>
-        /// Returns the first unfinished job that has left QUEUED, in creation order. It is null
-        /// when every job is finished or still queued.
+        /// Returns the first unfinished job that has left WAITING, in creation order. It is null
+        /// when every job is finished or still waiting.
         /// </summary>
         public static ConversionJob AktifIs
         {
             get
             {
                 lock (_kilit)
-                    return _isler.FirstOrDefault(i => !i.Bitti && i.Durum != JobStatus.QUEUED);
+                    return _isler.FirstOrDefault(i => !i.Bitti && i.Durum != JobStatus.WAITING);
             }
         }
 
@@ -109,7 +109,7 @@ namespace TelreTix.Services
         }
 
         /// <summary>
-        /// Cancelling only sets a flag. A job still QUEUED or RECEIVED is marked CANCELLED at once.
+        /// Cancelling only sets a flag. A job still WAITING or RECEIVED is marked CANCELLED at once.
         /// A running job sees the flag in the export callback and again in SonucuDegerlendir, so
         /// the current part finishes first.
         /// </summary>
@@ -118,7 +118,7 @@ namespace TelreTix.Services
             if (is_ == null || is_.Bitti) return;
             is_.IptalIstendi = true;
             Log.Uyari(is_.JobId + " için iptal istendi (sürmekte olan parça bitince durur).");
-            if (is_.Durum == JobStatus.QUEUED || is_.Durum == JobStatus.RECEIVED)
+            if (is_.Durum == JobStatus.WAITING || is_.Durum == JobStatus.RECEIVED)
                 Durum(is_, JobStatus.CANCELLED, "Kullanıcı iptal etti.");
         }
 

@@ -31,7 +31,7 @@ namespace TelreTix.Services
             get { return DalveDor.Cekirdek.SwBaglanti.BagliMi; }
         }
 
-        public static void Calistir(Action is_, Action bitince)
+        public static void Calistir(Action is_, Action bitince = null)
         {
             // Yeni iş geldi: boşta kapatma zamanlayıcısı iptal
             BostaKapatmayiIptalEt();
