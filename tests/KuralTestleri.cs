@@ -1,6 +1,9 @@
 using TelreTix.Infrastructure;
 using Xunit;
 
+// The program keeps its state in static classes (settings, job list, SolidWorks queue): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TelreTix.Tests
 {
     public class KuralTestleri
