@@ -31,7 +31,7 @@ namespace SolidWorks.Interop.sldworks
         /// DxfExportOptions.SacMaskesi.
         /// </summary>
         bool ExportToDWG2(string FilePath, string ModelName, int Action, bool ExportToSingleFile, object Alignment,
-            bool IsXDirFlipped, bool IsYDirFlipped, int SheetMetalOptions, int Views);
+            bool IsXDirFlipped, bool IsYDirFlipped, int SheetMetalOptions, object Views);
     }
 
     public interface AssemblyDoc

@@ -584,7 +584,7 @@ namespace DalveDor.Cikti
                 sonuc.Uyarilar.Add("GEOMETRİ: " + u);
         }
 
-        private static void SinirHesapla(IList<DxfSekil> sekiller, DxfSonuc s)
+        internal static void SinirHesapla(IList<DxfSekil> sekiller, DxfSonuc s)
         {
             // With these starting values the first point sets both min and max. No shapes, or only
             // polygons without points, leave varMi false.
