@@ -10,7 +10,6 @@ namespace SolidWorks.Interop.sldworks
     /// </summary>
     [ComImport]
     [Guid("83A33DA9-27C5-11CE-BFD4-00400513BB57")]
-    [TypeIdentifier]
     public interface IAnnotation
     {
         [MethodImpl(MethodImplOptions.InternalCall)]
@@ -32,7 +31,6 @@ namespace SolidWorks.Interop.sldworks
 
     [ComImport]
     [Guid("83A33D55-27C5-11CE-BFD4-00400513BB57")]
-    [TypeIdentifier]
     public interface INote
     {
         /// <summary>
@@ -46,7 +44,6 @@ namespace SolidWorks.Interop.sldworks
 
     [ComImport]
     [Guid("B90793FB-EF3D-4B80-A5C4-99959CDB6CEB")]
-    [TypeIdentifier]
     public interface IModelDoc2
     {
         [MethodImpl(MethodImplOptions.InternalCall)]
@@ -112,7 +109,6 @@ namespace SolidWorks.Interop.sldworks
 
     [ComImport]
     [Guid("83A33D22-27C5-11CE-BFD4-00400513BB57")]
-    [TypeIdentifier]
     public interface ISldWorks
     {
         [MethodImpl(MethodImplOptions.InternalCall)]
