@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>
-    /// Embedded interop type matched to the CAD type library by Guid; every DispId must equal the
+    /// Interop type matched to the CAD type library by Guid; every DispId must equal the
     /// library's id.
     /// </summary>
     [ComImport]
