@@ -165,7 +165,7 @@ namespace DalveDor.Cekirdek
             bool kilitAlindi = false;
             try
             {
-                Type tip = Type.GetTypeFromProgID(ProgID);
+                Type tip = ProgIdTipi(ProgID);
                 if (tip == null)
                 {
                     Console.WriteLine("✗ SolidWorks kurulu değil veya COM kaydı yok (SldWorks.Application).");
@@ -273,6 +273,33 @@ namespace DalveDor.Cekirdek
                     baslatmaKilidi.Dispose();
                 }
             }
+        }
+
+        /// <summary>
+        /// Type.GetTypeFromProgID. Where the runtime has no COM activation (Mono throws
+        /// NotImplementedException), the registration is followed as COM would: HKCR\&lt;ProgID&gt;\CLSID,
+        /// then CLSID\{guid}\LocalServer32; that file is loaded and its class with the same ProgId is
+        /// returned. Null when nothing is registered or found.
+        /// </summary>
+        internal static Type ProgIdTipi(string progId)
+        {
+            try { return Type.GetTypeFromProgID(progId); }
+            catch (NotImplementedException) { }
+
+            string clsid;
+            using (RegistryKey k = Registry.ClassesRoot.OpenSubKey(progId + "\\CLSID"))
+                clsid = k == null ? null : k.GetValue(null) as string;
+            if (string.IsNullOrEmpty(clsid)) return null;
+            string exe;
+            using (RegistryKey k = Registry.ClassesRoot.OpenSubKey("CLSID\\" + clsid + "\\LocalServer32"))
+                exe = k == null ? "" : TelreTix.Services.SolidWorksDetector.ExeYoluAyikla(k.GetValue(null) as string);
+            if (!File.Exists(exe)) return null;
+            foreach (Type t in System.Reflection.Assembly.LoadFrom(exe).GetExportedTypes())
+            {
+                var p = (System.Runtime.InteropServices.ProgIdAttribute)Attribute.GetCustomAttribute(t, typeof(System.Runtime.InteropServices.ProgIdAttribute));
+                if (p != null && p.Value == progId) return t;
+            }
+            return null;
         }
 
         /// <summary>

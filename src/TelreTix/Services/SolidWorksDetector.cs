@@ -16,7 +16,7 @@ namespace TelreTix.Services
             SolidWorksInfo b = new SolidWorksInfo();
             try
             {
-                Type t = Type.GetTypeFromProgID(ProgId);
+                Type t = DalveDor.Cekirdek.SwBaglanti.ProgIdTipi(ProgId);
                 b.ComKaydiVar = t != null;
                 b.Clsid = ClsidOku();
 
@@ -105,7 +105,7 @@ namespace TelreTix.Services
             return "";
         }
 
-        static string ExeYoluAyikla(string deger)
+        internal static string ExeYoluAyikla(string deger)
         {
             if (string.IsNullOrWhiteSpace(deger)) return "";
             string s = deger.Trim();

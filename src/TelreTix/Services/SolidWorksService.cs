@@ -52,7 +52,7 @@ namespace TelreTix.Services
         {
             if (ayar == null || !ayar.SolidWorksIsit) return;
             if (_isitmeSuruyor || Bagli || Mesgul || Bekleyen > 0) return;   // zaten açık/meşgul/sırada → ısıtmaya gerek yok
-            if (Type.GetTypeFromProgID("SldWorks.Application") == null) return;
+            if (DalveDor.Cekirdek.SwBaglanti.ProgIdTipi("SldWorks.Application") == null) return;
 
             _isitmeSuruyor = true;
             Log.Bilgi("SolidWorks ısıtılıyor (dosya seçildi; iş gelmeden açılış + çizim modülü yüklenir)…");
@@ -187,7 +187,7 @@ namespace TelreTix.Services
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                if (Type.GetTypeFromProgID("SldWorks.Application") == null)
+                if (DalveDor.Cekirdek.SwBaglanti.ProgIdTipi("SldWorks.Application") == null)
                 {
                     s.HataKodu = "COM_KAYDI_YOK";
                     s.Hata = "SolidWorks COM kaydı bulunamadı (SldWorks.Application).";
