@@ -80,6 +80,9 @@ namespace SldWorks
         public bool ReplaceReferencedDocument(string ReferencingDocument, string ReferencedDocument, string NewReference) { Canli(); return false; }
         public object GetDocumentDependencies2(string Document, bool Traverseflag, bool Searchflag, bool AddReadOnlyInfo) { Canli(); return null; }
 
+        /// <summary>The exe's own path; CodeBase, not Location, so a shadow copy (test runners) is not registered.</summary>
+        static string Yol() { return new Uri(typeof(Uygulama).Assembly.CodeBase).LocalPath; }
+
         /// <summary>/regserver writes the COM registration, /unregserver removes it.</summary>
         public static int Main(string[] args)
         {
@@ -90,8 +93,8 @@ namespace SldWorks
                 using (RegistryKey k = Registry.ClassesRoot.CreateSubKey(ProgId + "\\CLSID"))
                     k.SetValue("", clsid);
                 using (RegistryKey k = Registry.ClassesRoot.CreateSubKey("CLSID\\" + clsid + "\\LocalServer32"))
-                    k.SetValue("", "\"" + typeof(Uygulama).Assembly.Location + "\"");
-                Console.WriteLine("SldWorks.Application kaydedildi: " + typeof(Uygulama).Assembly.Location);
+                    k.SetValue("", "\"" + Yol() + "\"");
+                Console.WriteLine("SldWorks.Application kaydedildi: " + Yol());
             }
             else if (komut == "/unregserver")
             {
