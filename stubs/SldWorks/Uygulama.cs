@@ -21,10 +21,6 @@ namespace SldWorks
         public const string ProgId = "SldWorks.Application";
 
         readonly List<Belge> _acik = new List<Belge>();
-        readonly Dictionary<int, string> _tercihler = new Dictionary<int, string>
-        {
-            { (int)swUserPreferenceStringValue_e.swDefaultTemplateDrawing, "" }
-        };
         bool _gorunur, _kullanici, _bitti;
 
         /// <summary>After ExitApp every member fails as a dead COM server does.</summary>
@@ -58,14 +54,8 @@ namespace SldWorks
         public bool Visible { get { Canli(); return _gorunur; } set { Canli(); _gorunur = value; } }
         public bool UserControl { get { Canli(); return _kullanici; } set { Canli(); _kullanici = value; } }
 
-        public string GetUserPreferenceStringValue(int UserPreference)
-        {
-            Canli();
-            string deger;
-            return _tercihler.TryGetValue(UserPreference, out deger) ? deger : "";
-        }
-
-        public bool SetUserPreferenceStringValue(int UserPreference, string Value) { Canli(); _tercihler[UserPreference] = Value; return true; }
+        /// <summary>The stand-in's own defaults: no drawing template (swDefaultTemplateDrawing) and no other path.</summary>
+        public string GetUserPreferenceStringValue(int UserPreference) { Canli(); return ""; }
 
         /// <summary>No VBA here: every macro is refused as when macros are disabled.</summary>
         public bool RunMacro2(string FilePathName, string ModuleName, string ProcedureName, int Options, out int Error)
