@@ -96,6 +96,9 @@ namespace TelreTix.Arayuz
                 is_.JobId + " ← " + Path.GetFileName(is_.GirdiYolu), ToolTipIcon.Info));
         }
 
+        /// <summary>Pencerenin durum satırları (SolidWorks, FOSI, yerel kapı) olduğu gibi.</summary>
+        internal string DurumMetni { get { return _swEtiket.Text + "\n" + _fosiEtiket.Text + "\n" + _kapiEtiket.Text; } }
+
         private static FlowLayoutPanel Sira(params Control[] denetimler)
         {
             var p = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
