@@ -47,6 +47,8 @@ namespace TelreTix.Tests
             Assert.Equal(7, SettingsManager.Ayar.JobRetentionDays);
             Assert.Equal("106", SettingsManager.Ayar.FosiKuyrukID);
             Assert.True(SettingsManager.Ayar.Export.FlatGeometry);
+            Assert.Equal(47131, SettingsManager.Ayar.YerelKapiPort);
+            Assert.Equal("", SettingsManager.Ayar.SonSecimKlasoru);
             Assert.Contains(SettingsManager.Dosya, SettingsManager.SonYuklemeNotu);
 
             SettingsManager.Ayar.HeartbeatSeconds = 123;

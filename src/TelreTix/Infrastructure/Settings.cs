@@ -144,6 +144,8 @@ namespace TelreTix.Infrastructure
             // Computed from the running assembly, so a stored file without this member gets the
             // current executable's four-part version in the path.
             AgentIndirmeYolu = VarsayilanIndirmeYolu;
+            YerelKapiPort = 47131;
+            SonSecimKlasoru = "";
         }
     }
 }
