@@ -104,8 +104,11 @@ namespace TelreTix.Tests
         public void Kuyruk_durum_tur_eposta_cihaz_ve_dosyaya_gore_en_kucuk_IDli_isi_alir_sonucu_geri_yazar()
         {
             SettingsManager.Ayar.FosiKuyrukID = "201";
+            // A model of the SolidWorks stand-in: the job is really converted, zipped and uploaded.
+            SldWorks.Uygulama.Main(new[] { "/regserver" });
+            File.WriteAllLines(Path.Combine(_s.Klasor, "PLAKA.SLDPRT"), new[] { "SAC 0.003", "CIZGI 0 0 50 0", "CIZGI 50 0 50 50", "CIZGI 50 50 0 50", "CIZGI 0 50 0 0" });
             string dosya = Path.Combine(_s.Klasor, "montaj.SLDASM");
-            File.WriteAllText(dosya, "");
+            File.WriteAllText(dosya, "PLAKA.SLDPRT");
             string e = FosiSunucusu.Eposta;
             Satir("201", dosya, "", "NESTING", "BEKLIYOR", "baska@belvanix.local");             // 1 başka e-posta
             Satir("201", dosya, "", "NESTING", "URETILIYOR", e);                                // 2 başka durum
@@ -117,8 +120,7 @@ namespace TelreTix.Tests
 
             var baglanti = new FosiConnection();
             var gelenler = new List<ConversionJob>();
-            // Gelen iş hemen iptal edilir: çevirme çalışmaz, FosiConnection sonucu HATA olarak geri yazar.
-            baglanti.IsGeldi += is_ => { gelenler.Add(is_); JobService.Iptal(is_); };
+            baglanti.IsGeldi += is_ => gelenler.Add(is_);
             try
             {
                 baglanti.Baslat(null);
@@ -132,8 +134,14 @@ namespace TelreTix.Tests
                 Assert.True(SecureStore.Oku(out kayitliE, out kayitliP));
                 Assert.Equal(FosiSunucusu.Parola, kayitliP);
 
-                Bekle(() => FosiClient.Alan_(Oku("201", "6"), "Item04").StartsWith("HATA:"), "iş 6 geri yazılmadı");
-                Assert.Equal("HATA: CANCELLED — ", FosiClient.Alan_(Oku("201", "6"), "Item04"));
+                Bekle(() => FosiClient.Alan_(Oku("201", "6"), "Item04") != "URETILIYOR" && FosiClient.Alan_(Oku("201", "6"), "Item04") != "BEKLIYOR", "iş 6 geri yazılmadı");
+                Assert.Equal("TAMAM", FosiClient.Alan_(Oku("201", "6"), "Item04"));
+                string yol = FosiClient.Alan_(Oku("201", "6"), "Item05");
+                Assert.Equal("/files/1/zip/seer-is6-montaj.zip", yol);
+                string zip = Path.Combine(_s.Klasor, "indirilen.zip");
+                using (var wc = new WebClient()) wc.DownloadFile("https://" + _s.Alan + yol, zip);
+                using (var z = System.IO.Compression.ZipFile.OpenRead(zip))
+                    Assert.Equal(new[] { "PLAKA.dxf" }, z.Entries.Select(x => x.FullName));
                 var is6 = Assert.Single(gelenler);
                 Assert.Equal("6", is6.KaynakIsId);
                 Assert.Equal(false, is6.PdfIstendi);
