@@ -14,7 +14,7 @@ using Xunit;
 namespace TelreTix.Tests
 {
     /// <summary>
-    /// AnaForm, Program'ın kurduğu gibi (new AnaForm(false, null)); ayar, kimlik, iş ve günlük yolları geçici klasörde.
+    /// AnaForm, Program'ın --gelismis ile kurduğu gibi (new AnaForm(false, true)); ayar, kimlik, iş ve günlük yolları geçici klasörde.
     /// Tutamağı (açılış işleri) yalnız ikinci test oluşturur: YerelKapi bir süreçte bir kez dinleyebilir.
     /// </summary>
     public class AnaFormTestleri : IDisposable
@@ -31,7 +31,7 @@ namespace TelreTix.Tests
             SecureStore.Dosya = Path.Combine(_klasor, "fosi-kimlik.dat");
             SettingsManager.Ayar.JobsRoot = Path.Combine(_klasor, "Jobs");
             SettingsManager.Ayar.LogsRoot = Path.Combine(_klasor, "Logs");
-            _form = new AnaForm(false, null);
+            _form = new AnaForm(false, true);
         }
 
         public void Dispose()
@@ -89,6 +89,19 @@ namespace TelreTix.Tests
             Assert.StartsWith("HTTP/1.1 200", durum);
             Assert.Contains("\"agentVersion\":\"" + AgentSettings.AgentVersion + "\"", durum);
             Assert.StartsWith("HTTP/1.1 403", Iste("https://evil.example"));
+
+            // Gelişmiş görünümün günlüğü yeni satırları izler.
+            Log.Bilgi("günlük denemesi 42");
+            TextBox gunluk = GunlukKutusu(_form);
+            sinir = DateTime.Now.AddSeconds(10);
+            while (!gunluk.Text.Contains("günlük denemesi 42") && DateTime.Now < sinir) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.Contains("günlük denemesi 42", gunluk.Text);
+        }
+
+        static TextBox GunlukKutusu(Control c)
+        {
+            var t = c as TextBox;
+            return t != null && t.Multiline && t.ReadOnly ? t : c.Controls.Cast<Control>().Select(GunlukKutusu).FirstOrDefault(x => x != null);
         }
 
         static string Iste(string origin)

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using TelreTix.Infrastructure;
 using TelreTix.Models;
@@ -137,6 +138,53 @@ namespace TelreTix.Tests
                 j => { if (j.Durum == JobStatus.SCANNING_COMPONENTS) JobService.Iptal(j); });
             Assert.Equal(JobStatus.CANCELLED, is_.Durum);
             Assert.Empty(Directory.GetFiles(Path.Combine(is_.Klasor, "dxf"), "*.dxf"));
+        }
+        [Fact]
+        public void Komut_satiri_cevir_hedefe_DXF_ve_ozet_kopyalar_test_baglantiyi_ve_dosyayi_sinar()
+        {
+            // As Program.Main runs --cevir and --test (Main itself ends the process with Environment.Exit).
+            string isler = Path.Combine(_klasor, "Jobs"), loglar = Path.Combine(_klasor, "Logs");
+            File.WriteAllText(SettingsManager.Dosya, "{\"JobsRoot\":\"" + isler + "\",\"LogsRoot\":\"" + loglar + "\",\"SolidWorksIdleCloseMinutes\":0}");
+            Type program = typeof(JobService).Assembly.GetType("TelreTix.Program");
+            Func<string, object, int> kos = (ad, arg) => (int)program.GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
+            TextWriter konsol = Console.Out;
+            try
+            {
+                string hedef = Path.Combine(_klasor, "cikti");
+                Assert.Equal(0, kos("CevirKos", new[] { "--cevir", Path.Combine(_klasor, "montaj.SLDASM"), hedef, "--pdfsiz" }));
+                Assert.Equal(new[] { "AYAK.dxf", "KAPAK.dxf" }, Directory.GetFiles(Path.Combine(hedef, "DXF")).Select(Path.GetFileName).OrderBy(x => x));
+                Assert.False(Directory.Exists(Path.Combine(hedef, "PDF")));
+                Assert.Contains("KAPAK x1 | üretildi", File.ReadAllText(Path.Combine(hedef, "cevirme-ozeti.txt")));
+                Assert.True(Directory.Exists(Path.Combine(isler, "cevir")));
+
+                Assert.Equal(1, kos("CevirKos", new[] { "--cevir", Yaz("milli.SLDASM", "MIL.SLDPRT"), hedef }));
+                Assert.Equal(1, kos("CevirKos", new[] { "--cevir" }));
+
+                Assert.Equal(0, kos("SinamaKos", null));
+                Assert.Equal(0, kos("SinamaKos", Path.Combine(_klasor, "AYAK.SLDPRT")));
+                Assert.Equal(1, kos("SinamaKos", Path.Combine(_klasor, "MIL.SLDPRT")));
+            }
+            finally { Console.SetOut(konsol); }
+        }
+
+        [Fact]
+        public void Isitma_SolidWorksu_acar_bosta_kapatma_kapatir_eski_is_klasorleri_temizlenir()
+        {
+            SolidWorksService.Isit(SettingsManager.Ayar);
+            Stopwatch sure = Stopwatch.StartNew();
+            while (SolidWorksService.IsitmeSuruyor || SolidWorksService.Mesgul) { Assert.True(sure.Elapsed.TotalSeconds < 30); Thread.Sleep(20); }
+            Assert.True(SolidWorksService.Bagli);
+            SolidWorksService.BostaKapatmayiPlanla(0);
+            while (SolidWorksService.Bagli) { Assert.True(sure.Elapsed.TotalSeconds < 30); Thread.Sleep(20); }
+
+            string eski = Path.Combine(SettingsManager.Ayar.JobsRoot, "JOB-20200101-000000-001");
+            string yeni = Path.Combine(SettingsManager.Ayar.JobsRoot, "JOB-20991231-000000-001");
+            Directory.CreateDirectory(eski);
+            Directory.CreateDirectory(yeni);
+            Directory.SetLastWriteTime(eski, DateTime.Now.AddDays(-8));
+            Assert.Equal(1, JobService.EskiIsleriTemizle());
+            Assert.False(Directory.Exists(eski));
+            Assert.True(Directory.Exists(yeni));
         }
     }
 }
