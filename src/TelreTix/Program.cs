@@ -237,6 +237,11 @@ namespace TelreTix
                     return 1;
                 }
 
+                // job.txt is written on the SolidWorks queue just after the final status: the copy
+                // below waits until that job has left the queue.
+                var ozetYazildi = new System.Threading.ManualResetEvent(false);
+                SwIsKuyrugu.Calistir(() => ozetYazildi.Set());
+                ozetYazildi.WaitOne(TimeSpan.FromMinutes(1));
                 // Only top-level files are taken: DXFs from <job>\dxf and PDFs from
                 // <job>\dxf\teknik.
                 string dxfKaynak   = System.IO.Path.Combine(is_.Klasor, "dxf");
