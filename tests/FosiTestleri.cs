@@ -142,11 +142,12 @@ namespace TelreTix.Tests
                 using (var wc = new WebClient()) wc.DownloadFile("https://" + _s.Alan + yol, zip);
                 using (var z = System.IO.Compression.ZipFile.OpenRead(zip))
                     Assert.Equal(new[] { "PLAKA.dxf" }, z.Entries.Select(x => x.FullName));
-                var is6 = Assert.Single(gelenler);
-                Assert.Equal("6", is6.KaynakIsId);
-                Assert.Equal(false, is6.PdfIstendi);
-                Assert.Equal(new[] { "BEKLIYOR", "URETILIYOR", "BEKLIYOR", "BEKLIYOR", "BEKLIYOR", "BEKLIYOR" },
-                    new[] { "1", "2", "3", "4", "5", "7" }.Select(id => FosiClient.Alan_(Oku("201", id), "Item04")).ToArray());
+                // The lowest ID goes first; the next one is taken after it.
+                Bekle(() => FosiClient.Alan_(Oku("201", "7"), "Item04") == "TAMAM", "iş 7 alınmadı");
+                Assert.Equal(new[] { "6", "7" }, gelenler.Select(g => g.KaynakIsId));
+                Assert.Equal(false, gelenler[0].PdfIstendi);
+                Assert.Equal(new[] { "BEKLIYOR", "URETILIYOR", "BEKLIYOR", "BEKLIYOR", "BEKLIYOR" },
+                    new[] { "1", "2", "3", "4", "5" }.Select(id => FosiClient.Alan_(Oku("201", id), "Item04")).ToArray());
             }
             finally
             {

@@ -290,9 +290,7 @@ namespace DalveDor.Cekirdek
             using (RegistryKey k = Registry.ClassesRoot.OpenSubKey(progId + "\\CLSID"))
                 clsid = k == null ? null : k.GetValue(null) as string;
             if (string.IsNullOrEmpty(clsid)) return null;
-            string exe;
-            using (RegistryKey k = Registry.ClassesRoot.OpenSubKey("CLSID\\" + clsid + "\\LocalServer32"))
-                exe = k == null ? "" : TelreTix.Services.SolidWorksDetector.ExeYoluAyikla(k.GetValue(null) as string);
+            string exe = TelreTix.Services.SolidWorksDetector.LocalServerOku(clsid);
             if (!File.Exists(exe)) return null;
             foreach (Type t in System.Reflection.Assembly.LoadFrom(exe).GetExportedTypes())
             {

@@ -80,7 +80,7 @@ namespace TelreTix.Services
         ///   "C:\Program Files\SOLIDWORKS Corp\SOLIDWORKS\SLDWORKS.exe" /SubSystem:EditCS /Module:EditCS
         /// Bu yüzden ilk .exe'ye kadar kes.
         /// </summary>
-        static string LocalServerOku(string clsid)
+        internal static string LocalServerOku(string clsid)
         {
             if (string.IsNullOrEmpty(clsid)) return "";
             string[] yollar = new string[]
@@ -105,7 +105,7 @@ namespace TelreTix.Services
             return "";
         }
 
-        internal static string ExeYoluAyikla(string deger)
+        static string ExeYoluAyikla(string deger)
         {
             if (string.IsNullOrWhiteSpace(deger)) return "";
             string s = deger.Trim();
