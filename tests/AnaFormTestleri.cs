@@ -85,10 +85,12 @@ namespace TelreTix.Tests
             Assert.Contains("FOSI: Giriş yapılmadı", _form.DurumMetni);
             Assert.DoesNotContain("aranıyor", _form.DurumMetni);
 
-            string durum = Iste(null);
+            string durum = Iste(null, "127.0.0.1");
             Assert.StartsWith("HTTP/1.1 200", durum);
             Assert.Contains("\"agentVersion\":\"" + AgentSettings.AgentVersion + "\"", durum);
-            Assert.StartsWith("HTTP/1.1 403", Iste("https://evil.example"));
+            Assert.StartsWith("HTTP/1.1 403", Iste("https://evil.example", "127.0.0.1"));
+            // A name rebound to 127.0.0.1: the browser sends that name as Host and no Origin.
+            Assert.StartsWith("HTTP/1.1 403", Iste(null, "sayfa.example:" + YerelKapi.Port));
 
             // Gelişmiş görünümün günlüğü yeni satırları izler.
             Log.Bilgi("günlük denemesi 42");
@@ -104,12 +106,12 @@ namespace TelreTix.Tests
             return t != null && t.Multiline && t.ReadOnly ? t : c.Controls.Cast<Control>().Select(GunlukKutusu).FirstOrDefault(x => x != null);
         }
 
-        static string Iste(string origin)
+        static string Iste(string origin, string host)
         {
             using (var c = new TcpClient("127.0.0.1", YerelKapi.Port))
             {
                 var akis = c.GetStream();
-                byte[] istek = Encoding.ASCII.GetBytes("GET /durum HTTP/1.1\r\nHost: 127.0.0.1\r\n"
+                byte[] istek = Encoding.ASCII.GetBytes("GET /durum HTTP/1.1\r\nHost: " + host + "\r\n"
                     + (origin == null ? "" : "Origin: " + origin + "\r\n") + "\r\n");
                 akis.Write(istek, 0, istek.Length);
                 return new StreamReader(akis, Encoding.UTF8).ReadToEnd();

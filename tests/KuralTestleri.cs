@@ -69,6 +69,22 @@ namespace TelreTix.Tests
         }
 
         [Fact]
+        public void Log_Baslat_ayni_gun_yazilmis_satirlardan_sonra_da_yeni_klasore_yazar()
+        {
+            string eski = Log.Klasor ?? Path.GetTempPath();
+            try
+            {
+                Log.Baslat(Path.Combine(_klasor, "once"));
+                Log.Bilgi("önceki klasör");
+                Log.Baslat(Path.Combine(_klasor, "Logs"));
+                Log.Bilgi("ayarlı klasör");
+                Assert.Equal(Path.Combine(_klasor, "Logs"), Path.GetDirectoryName(Log.Dosya));
+                Assert.Contains("ayarlı klasör", File.ReadAllText(Log.Dosya));
+            }
+            finally { Log.Baslat(eski); }
+        }
+
+        [Fact]
         public void SecureStore_kimligi_sifreli_saklar_ve_siler()
         {
             string e, p;

@@ -71,8 +71,9 @@ namespace TelreTix.Infrastructure
                 return;
             }
             // The client is replaced only after a successful login; a failed attempt leaves the
-            // previous client in place.
-            lock (_kilit) _c = c;
+            // previous client in place. The cached AGENT row belonged to the previous client's
+            // e-mail, so it is looked up again.
+            lock (_kilit) { _c = c; _agentSatirId = null; }
             // Credentials are stored only on a manual sign-in, not when signing in with stored
             // credentials at start-up.
             if (kaydet)

@@ -36,6 +36,9 @@ namespace TelreTix.Infrastructure
             {
                 _klasor = klasor;
                 Directory.CreateDirectory(_klasor);
+                // Forgets the file chosen before, so lines written earlier the same day (in the temp
+                // folder or an older folder) do not keep the output there.
+                _dosya = null;
                 DosyayiSec();
             }
         }

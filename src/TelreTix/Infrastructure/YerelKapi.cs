@@ -124,11 +124,13 @@ namespace TelreTix.Infrastructure
                             basliklar[satirlar[i].Substring(0, iki).Trim()] = satirlar[i].Substring(iki + 1).Trim();
                     }
 
-                    string origin;
+                    string origin, host;
                     basliklar.TryGetValue("Origin", out origin);
-                    // The origin is checked before the method, so preflights from other origins
-                    // are refused too.
-                    if (!OriginIzinli(origin))
+                    basliklar.TryGetValue("Host", out host);
+                    // The host and origin are checked before the method, so preflights from other
+                    // origins are refused too. A page whose name was rebound to 127.0.0.1 sends its
+                    // own name as Host and no Origin, so only a loopback Host is answered.
+                    if (!HostIzinli(host) || !OriginIzinli(origin))
                     { Yaz(akis, 403, "text/plain", "Forbidden", null); return; }
                     // The preflight reply is 204 with the CORS headers from Yaz and an empty body.
                     if (yontem == "OPTIONS")
@@ -264,6 +266,13 @@ namespace TelreTix.Infrastructure
                 }
             }));
             return sonuc;
+        }
+
+        private static bool HostIzinli(string h)
+        {
+            if (string.IsNullOrEmpty(h)) return false;
+            h = h.Trim().ToLowerInvariant();
+            return h == "127.0.0.1" || h == "127.0.0.1:" + Port || h == "localhost" || h == "localhost:" + Port;
         }
 
         private static bool OriginIzinli(string o)

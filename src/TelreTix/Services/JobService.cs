@@ -109,7 +109,8 @@ namespace TelreTix.Services
         }
 
         /// <summary>
-        /// Cancelling only sets a flag. A job still WAITING or RECEIVED is marked CANCELLED at once.
+        /// Cancelling only sets a flag. A job that the worker has not started yet is marked CANCELLED
+        /// at once.
         /// A running job sees the flag in the export callback and again in SonucuDegerlendir, so
         /// the current part finishes first.
         /// </summary>
@@ -118,7 +119,8 @@ namespace TelreTix.Services
             if (is_ == null || is_.Bitti) return;
             is_.IptalIstendi = true;
             Log.Uyari(is_.JobId + " için iptal istendi (sürmekte olan parça bitince durur).");
-            if (is_.Durum == JobStatus.WAITING || is_.Durum == JobStatus.RECEIVED)
+            // Yurut stamps BaslamaZamani before it reads the flag, so a started job is left to it.
+            if ((is_.Durum == JobStatus.WAITING || is_.Durum == JobStatus.RECEIVED) && is_.BaslamaZamani == null)
                 Durum(is_, JobStatus.CANCELLED, "Kullanıcı iptal etti.");
         }
 
