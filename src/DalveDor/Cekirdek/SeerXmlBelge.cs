@@ -42,7 +42,7 @@ namespace DalveDor.Cekirdek
             }
             if (string.IsNullOrWhiteSpace(ad) && !string.IsNullOrEmpty(kaynakYolu))
                 ad = Path.GetFileName(kaynakYolu);
-            belge.DosyaAdi = ad ?? "(adsiz)";
+            belge.DosyaAdi = string.IsNullOrWhiteSpace(ad) ? "(adsiz)" : ad;
             return belge;
         }
 

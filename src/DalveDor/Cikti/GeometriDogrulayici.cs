@@ -80,8 +80,9 @@ namespace DalveDor.Cikti
                     case DxfTip.Cizgi:
                         double ax = sk.X1, ay = sk.Y1, bx = sk.X2, by = sk.Y2;
                         // Puts endpoints in a fixed order so A→B and B→A give one signature, e.g.
-                        // (5,0)-(0,0) becomes (0,0)-(5,0).
-                        if (ax > bx || (Math.Abs(ax - bx) < Tol && ay > by))
+                        // (5,0)-(0,0) becomes (0,0)-(5,0); ends whose x values are within Tol are
+                        // ordered by y.
+                        if ((ax > bx && Math.Abs(ax - bx) >= Tol) || (Math.Abs(ax - bx) < Tol && ay > by))
                         {
                             double gx = ax; ax = bx; bx = gx;
                             double gy = ay; ay = by; by = gy;

@@ -93,9 +93,10 @@ namespace DalveDor.Kopru
                     // drawing.
                     DrwSonuc p = PdfeCevir(kopya, hedefKlasor, log, degisen > 0 ? "varyant" : "USTA");
                     p.DrwYolu = kaynak;
-                    // PdfeCevir returns a new object, so the no-variant note is copied over.
-                    // Basarili can then be true while Hata is set.
-                    if (degisen == 0) p.Hata = s.Hata;
+                    // PdfeCevir returns a new object, so the no-variant note is copied over when the
+                    // PDF was made; Basarili is then true while Hata is set. A failed conversion
+                    // keeps its own error.
+                    if (degisen == 0 && p.Basarili) p.Hata = s.Hata;
                     sonuclar.Add(p);
                 }
                 catch (Exception e) { s.Hata = e.Message; log.WriteLine("  ✖ " + ad + ": " + e.Message); sonuclar.Add(s); }
